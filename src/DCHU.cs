@@ -121,8 +121,8 @@ namespace DCHUService
             var buffer = new byte[4];
             ReadAppSettings(6, 97, 4, ref buffer[0]);
             var num = BitConverter.ToInt32(buffer, 0);
-            // Reusing the buffer is fine because a one-byte read leaves bytes 1 to 3 from the
-            // previous read, so num2 includes them unless they were zero.
+            // The exponent is one byte, read into a clean buffer so no byte of the mantissa stays.
+            buffer = new byte[4];
             ReadAppSettings(6, 101, 1, ref buffer[0]);
             var num2 = BitConverter.ToInt32(buffer, 0);
             // Value is a mantissa divided by ten to the power of the next byte, for example 1250
