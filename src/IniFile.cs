@@ -23,7 +23,7 @@ namespace CC.other_Class
         public string Read(string key, string section)
         {
             List<string> lines = ReadLines();
-            int index = FindKey(lines, key, section);
+            int index = FindKey(lines, FindSection(lines, section), key);
             if (index < 0)
             {
                 return "";
@@ -35,14 +35,14 @@ namespace CC.other_Class
         public void Write(string key, string value, string section)
         {
             List<string> lines = ReadLines();
-            int index = FindKey(lines, key, section);
+            int start = FindSection(lines, section);
+            int index = FindKey(lines, start, key);
             if (index >= 0)
             {
                 lines[index] = key + "=" + value;
             }
             else
             {
-                int start = FindSection(lines, section);
                 if (start < 0)
                 {
                     lines.Add("[" + section + "]");
@@ -87,9 +87,9 @@ namespace CC.other_Class
             return -1;
         }
 
-        private static int FindKey(List<string> lines, string key, string section)
+        // The key's line in the section that starts at line start, or -1.
+        private static int FindKey(List<string> lines, int start, string key)
         {
-            int start = FindSection(lines, section);
             for (int i = start + 1; start >= 0 && i < lines.Count && !IsSection(lines[i]); i++)
             {
                 int equals = lines[i].IndexOf('=');
