@@ -27,6 +27,7 @@ namespace DCHUService
             dbgLog.Source = "PowerBIOSServer_Out";
             dbgLog.Log = "OutLog";
             dbgLog.WriteEntry(log);
+            dbgLog.Dispose();
             return true;
         }
     }

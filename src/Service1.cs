@@ -143,7 +143,6 @@ namespace DCHUService
                         if (strStartNum == "255")
                             ExecuteProcess(strValue);
                     }
-                    bool rev = ExecuteProcess(strValue);
                 }
                 if (strMsg.Contains("clevocc30^103"))
                 {
@@ -155,7 +154,10 @@ namespace DCHUService
                     };
                     worker.RunWorkerCompleted += (object s, RunWorkerCompletedEventArgs args) =>
                     {
-                        DebugLog.WriteDbgLog2Outlog("DCHU Service, clevocc30^103, ReadXTUInfo Finished.");
+                        if (args.Error != null)
+                            outlog.WriteEntry(args.Error.Message, EventLogEntryType.FailureAudit);
+                        else
+                            DebugLog.WriteDbgLog2Outlog("DCHU Service, clevocc30^103, ReadXTUInfo Finished.");
                     };
                     worker.RunWorkerAsync();
                 }
@@ -183,7 +185,8 @@ namespace DCHUService
                 if (strMsg.Contains("clevocpuoc^106"))
                 {
                     DebugLog.WriteDbgLog2Outlog("DCHU Service, clevocpuoc^106, save");
-                    if (Read_CPU_Data_Timer != null && Read_CPU_Data_Timer.Enabled)
+                    bool IsUpdateRunning = Read_CPU_Data_Timer != null && Read_CPU_Data_Timer.Enabled;
+                    if (IsUpdateRunning)
                     {
                         Read_CPU_Data_Timer.Stop();//逾時也必須人工停止方法
                     }
@@ -195,13 +198,16 @@ namespace DCHUService
                     };
                     worker.RunWorkerCompleted += (object s, RunWorkerCompletedEventArgs args) =>
                     {
-                        DebugLog.WriteDbgLog2Outlog("DCHU Service, clevocpuoc^106, save Finished.");
+                        if (args.Error != null)
+                            outlog.WriteEntry(args.Error.Message, EventLogEntryType.FailureAudit);
+                        else
+                            DebugLog.WriteDbgLog2Outlog("DCHU Service, clevocpuoc^106, save Finished.");
+                        if (IsUpdateRunning && !Read_CPU_Data_Timer.Enabled)
+                        {
+                            Read_CPU_Data_Timer.Start();//逾時也必須人工停止方法
+                        }
                     };
                     worker.RunWorkerAsync();
-                    if (Read_CPU_Data_Timer != null && !Read_CPU_Data_Timer.Enabled)
-                    {
-                        Read_CPU_Data_Timer.Start();//逾時也必須人工停止方法
-                    }
                 }
                 if (strMsg.Contains("clevocpuoc^107"))
                 {
@@ -219,7 +225,10 @@ namespace DCHUService
                     };
                     worker.RunWorkerCompleted += (object s, RunWorkerCompletedEventArgs args) =>
                     {
-                        DebugLog.WriteDbgLog2Outlog("DCHU Service, clevocpuoc^108, Set XTU From FNKey Finished.");
+                        if (args.Error != null)
+                            outlog.WriteEntry(args.Error.Message, EventLogEntryType.FailureAudit);
+                        else
+                            DebugLog.WriteDbgLog2Outlog("DCHU Service, clevocpuoc^108, Set XTU From FNKey Finished.");
                     };
                     worker.RunWorkerAsync();
                 }
@@ -234,6 +243,7 @@ namespace DCHUService
                 inlog.Source = "PowerBiosServerSource";
                 inlog.Log = "PowerBiosServerLog";
                 inlog.EnableRaisingEvents = true;
+                inlog.EntryWritten -= new EntryWrittenEventHandler(inlog_EntryWritten);
                 inlog.EntryWritten += new EntryWrittenEventHandler(inlog_EntryWritten);
                 outlog.WriteEntry("exp:inlog inlog rerun");
             }
@@ -260,7 +270,7 @@ namespace DCHUService
             else if (VR_auto.Contains("False"))
             {
                 value = Convert.ToDecimal(ini.Read("CURRENT_VALUE", "CPU_VR"));
-                XTUInfo.Write_XTU(102, Convert.ToDecimal(DCHU.GetCPUVRCurrentValue()));
+                XTUInfo.Write_XTU(102, value);
             }
             else
             {
@@ -563,6 +573,7 @@ namespace DCHUService
                     if (XTUInfo.TuningControls.Find(x => x.Id == 47) != null)
                     {
                         value = XTUInfo.TuningControls.Find(x => x.Id == 47).ActiveValue;
+                        list = XTUInfo.TuningControls.Find(x => x.Id == 47).SupportedValues;
                     }
                     else
                     {
@@ -627,7 +638,7 @@ namespace DCHUService
             {
             }
 
-            if (SupportVoltage)
+            if (XTUInfo.TuningControls.Find(x => x.Id == 2) != null && SupportVoltage)
             {
                 if (XTUInfo.TuningControls.Find(x => x.Id == 2).ActiveValue != 0)
                 {

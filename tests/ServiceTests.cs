@@ -40,13 +40,19 @@ namespace DCHUService.Tests
         }
 
         [Fact]
-        public void LaunchRunsProgramWithArguments()
+        public void LaunchRunsProgramOnceWithArguments()
         {
-            File.WriteAllText("launch.sh", "#!/bin/sh\necho \"$@\" > launched.txt\n");
+            File.WriteAllText("launch.sh", "#!/bin/sh\necho \"$@\" >> launched.txt\n");
             Process.Start("chmod", "+x launch.sh").WaitForExit();
+            // A malformed entry fails in the handler, which must not then answer each later entry twice.
+            Send("^w_arg255");
+            Assert.True(WaitFor(() => Messages("OutLog").Contains("exp:inlog inlog rerun")));
+            // Only start number 255 launches.
+            Send("w_arg7^launch.sh^seven");
             Send("w_arg255^launch.sh^one two");
-            Assert.True(WaitFor(() => File.Exists("launched.txt") && File.ReadAllText("launched.txt").Trim() == "one two"));
             Assert.True(WaitFor(() => Messages("OutLog").Contains("s^w_arg255^launch.sh^one two")));
+            Thread.Sleep(1500);
+            Assert.Equal(new[] { "one two" }, File.ReadAllLines("launched.txt"));
         }
 
         [Fact]
@@ -76,8 +82,6 @@ namespace DCHUService.Tests
         public void PerSecondUpdateCopiesReadingsUntilStopped()
         {
             Reload();
-            // Stopped first, as a save (J7) starts the copy again.
-            StopUpdate();
             int frequency = int.Parse(Ini().Read("CURRENT_RATIO", "CPU_Core_1")) * 100;
             Store(Page6 + 9, new byte[4]);
             Send("clevocpuoc^104");

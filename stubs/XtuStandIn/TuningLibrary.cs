@@ -83,7 +83,7 @@ namespace XtuStandIn
             {
                 list.Add(Control(id, 45, Range(8, 50, 1, false)));
             }
-            list.Add(Control(47, 90, Range(15, 115, 1, false)));
+            list.Add(Control(47, 90, Range(15, 115, 1, true)));
             list.Add(Control(48, 45, Range(15, 65, 1, true)));
             list.Add(Control(49, 1, Range(0, 1, 1, false)));
             list.Add(Control(66, 28, new List<decimal> { Auto, 1, 2, 4, 8, 16, 28, 32, 56, 64, 96, 128 }));
