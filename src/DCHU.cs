@@ -26,8 +26,7 @@ namespace DCHUService
 
         public static int GetDCHU_Data(int command, ref int data)
         {
-            int num = GetDCHU_Data_Integer(Convert.ToInt32(command), ref data);
-            return num;
+            return GetDCHU_Data_Integer(command, ref data);
         }
 
         /// <summary>
@@ -36,58 +35,50 @@ namespace DCHUService
         /// </summary>
         public static int SetDCHU_Data(string strData)
         {
-            int num = Convert.ToInt32(strData);
+            int command = Convert.ToInt32(strData);
             byte[] array = new byte[256];
             array[0] = Convert.ToByte(strData);
-            int num2 = SetDCHU_Data(num, array, strData.Length);
-            return num2;
+            return SetDCHU_Data(command, array, strData.Length);
         }
 
         public static int GetDCHU_Data(int command, ref byte buffer)
         {
-            int num = GetDCHU_Data_Buffer(command, ref buffer);
-            return num;
+            return GetDCHU_Data_Buffer(command, ref buffer);
         }
 
         public static int WriteAppSettings(int page, int offset, int length, byte[] buffer)
         {
-            int num;
             try
             {
                 // Passing buffer[0] by ref hands native code a pointer to the array start; an
                 // empty or null array throws here and the catch turns that into 0.
-                num = WriteAppSettings(page, offset, length, ref buffer[0]);
+                return WriteAppSettings(page, offset, length, ref buffer[0]);
             }
             catch
             {
                 return 0;
             }
-
-            return num;
         }
 
         public static int GetPowerLimit1CurrentValue()
         {
             var buffer = new byte[4];
             ReadAppSettings(6, 33, 4, ref buffer[0]);
-            var num = BitConverter.ToInt32(buffer, 0);
-            return num;
+            return BitConverter.ToInt32(buffer, 0);
         }
 
         public static float GetPowerLimitTimeValue()
         {
             var buffer = new byte[4];
             ReadAppSettings(6, 41, 4, ref buffer[0]);
-            float num = BitConverter.ToSingle(buffer, 0);
-            return num;
+            return BitConverter.ToSingle(buffer, 0);
         }
 
         public static int GetPowerLimit2CurrentValue()
         {
             var buffer = new byte[4];
             ReadAppSettings(6, 37, 4, ref buffer[0]);
-            var num = BitConverter.ToInt32(buffer, 0);
-            return num;
+            return BitConverter.ToInt32(buffer, 0);
         }
 
         public static int GetCPUVRAuto()
@@ -96,39 +87,35 @@ namespace DCHUService
             // Only one byte is read into a four-byte zeroed buffer, so ToInt32 yields that byte's
             // value, 0 to 255.
             ReadAppSettings(6, 74, 1, ref buffer[0]);
-            var num = BitConverter.ToInt32(buffer, 0);
-            return num;
+            return BitConverter.ToInt32(buffer, 0);
         }
 
         public static float GetCPUVRCurrentValue()
         {
             var buffer = new byte[4];
             ReadAppSettings(6, 49, 4, ref buffer[0]);
-            float num = BitConverter.ToSingle(buffer, 0);
-            return num;
+            return BitConverter.ToSingle(buffer, 0);
         }
 
         public static int GetAdaptiveCurrentValue()
         {
             var buffer = new byte[4];
             ReadAppSettings(6, 61, 4, ref buffer[0]);
-            var num = BitConverter.ToInt32(buffer, 0);
-            return num;
+            return BitConverter.ToInt32(buffer, 0);
         }
 
         public static float GetOverrideCurrentValue()
         {
             var buffer = new byte[4];
             ReadAppSettings(6, 97, 4, ref buffer[0]);
-            var num = BitConverter.ToInt32(buffer, 0);
+            int mantissa = BitConverter.ToInt32(buffer, 0);
             // The exponent is one byte, read into a clean buffer so no byte of the mantissa stays.
             buffer = new byte[4];
             ReadAppSettings(6, 101, 1, ref buffer[0]);
-            var num2 = BitConverter.ToInt32(buffer, 0);
+            int exponent = BitConverter.ToInt32(buffer, 0);
             // Value is a mantissa divided by ten to the power of the next byte, for example 1250
             // with exponent 2 gives 12.5.
-            float num3 = num / (float) Math.Pow(10.0, num2);
-            return num3;
+            return mantissa / (float) Math.Pow(10.0, exponent);
         }
 
         public static int GetCPUCoreRatioCurrentValue(int core)
@@ -163,16 +150,14 @@ namespace DCHUService
                     break;
             }
 
-            var num = BitConverter.ToInt32(buffer, 0);
-            return num;
+            return BitConverter.ToInt32(buffer, 0);
         }
 
         public static int GetCPUVoltageMode()
         {
             var buffer = new byte[4];
             ReadAppSettings(6, 73, 1, ref buffer[0]);
-            var num = BitConverter.ToInt32(buffer, 0);
-            return num;
+            return BitConverter.ToInt32(buffer, 0);
         }
     }
 }
