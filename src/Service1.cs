@@ -265,7 +265,7 @@ namespace DCHUService
             string VR_auto = ini.Read("AUTO", "CPU_VR");
             if (VR_auto.Contains("True"))
             {
-                XTUInfo.Write_XTU(102, Convert.ToDecimal("79228162514264337593543950335"));
+                XTUInfo.Write_XTU(102, decimal.MaxValue);
             }
             else if (VR_auto.Contains("False"))
             {
@@ -385,7 +385,7 @@ namespace DCHUService
             int VR_auto = DCHU.GetCPUVRAuto();
             if (VR_auto == 1)
             {
-                XTUInfo.Write_XTU(102, Convert.ToDecimal("79228162514264337593543950335"));
+                XTUInfo.Write_XTU(102, decimal.MaxValue);
             }
             else if (VR_auto == 0)
             {
@@ -527,7 +527,7 @@ namespace DCHUService
                     List<decimal> listnew = new List<decimal>();
                     for (int i = 0; i < list.Count; i++)
                     {
-                        if (list[i].ToString() != "79228162514264337593543950335")
+                        if (list[i] != decimal.MaxValue)
                             listnew.Add(list[i]);
                     }
                     if (value == list[0])
@@ -552,7 +552,7 @@ namespace DCHUService
                     List<decimal> listnew = new List<decimal>();
                     for (int i = 0; i < list.Count; i++)
                     {
-                        if (list[i].ToString() != "79228162514264337593543950335")
+                        if (list[i] != decimal.MaxValue)
                             listnew.Add(list[i]);
                     }
                     XTUInfo.myCPUData.Current_PLTime = (int)value;
@@ -608,14 +608,14 @@ namespace DCHUService
                 bool isVRAuto = false;
                 for (int i = 0; i < list.Count; i++)
                 {
-                    if (list[i].ToString() != "79228162514264337593543950335")
+                    if (list[i] != decimal.MaxValue)
                         listnew.Add(list[i]);
                     else
                         isVRAuto = true;
                 }
                 if (isVRAuto)
                 {
-                    if (value.ToString() == "79228162514264337593543950335")
+                    if (value == decimal.MaxValue)
                     {
                         XTUInfo.myCPUData.Current_VRAuto = true;
                         XTUInfo.myCPUData.Current_VR = (decimal)(int)listnew[0];//預設為第一個
