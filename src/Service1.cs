@@ -80,19 +80,14 @@ namespace DCHUService
             inlog.EntryWritten += new EntryWrittenEventHandler(inlog_EntryWritten);
 
             int DCHUData = 0;
-            int rev = 0;
-            rev = DCHU.GetDCHU_Data(70, ref DCHUData);
-            rev = DCHU.GetDCHU_Data(16, ref DCHUData);
+            DCHU.GetDCHU_Data(70, ref DCHUData);
+            DCHU.GetDCHU_Data(16, ref DCHUData);
             DebugLog.WriteDbgLog2Outlog("DCHU Service, WMI16=" + DCHUData);
         }
         private void outlog_EntryWritten(object sender, System.Diagnostics.EntryWrittenEventArgs e)
         {
             string strMsg = e.Entry.Message.ToLower();
-            string strWMI_Begin = "w_arg";
-            int Pos = strMsg.IndexOf("^");
-            string strStartNum = "";
-            string strValue = "";
-            outlog.WriteEntry("DCHU Service, log=" + strMsg.ToString());
+            outlog.WriteEntry("DCHU Service, log=" + strMsg);
 
             try
             {
@@ -532,11 +527,11 @@ namespace DCHUService
                     }
                     if (value == list[0])
                     {
-                        XTUInfo.myCPUData.Current_PL1 = (decimal)(int)XTUInfo.myCPUData.PL1_Default;
+                        XTUInfo.myCPUData.Current_PL1 = (int)XTUInfo.myCPUData.PL1_Default;
                     }
                     else
                     {
-                        XTUInfo.myCPUData.Current_PL1 = (decimal)(int)value;
+                        XTUInfo.myCPUData.Current_PL1 = (int)value;
                     }
                     ini.Write("MIN", ((int)listnew[0]).ToString(), "PowerLimit_1");
                     ini.Write("CURRENT_VALUE", XTUInfo.myCPUData.Current_PL1.ToString(), "PowerLimit_1");
@@ -577,15 +572,15 @@ namespace DCHUService
                     }
                     else
                     {
-                        value = (decimal)XTUInfo.myCPUData.PL2_Default / 1000;
+                        value = XTUInfo.myCPUData.PL2_Default / 1000;
                     }
                     if (value == list[0])
                     {
-                        XTUInfo.myCPUData.Current_PL2 = (decimal)(int)XTUInfo.myCPUData.PL2_Default;
+                        XTUInfo.myCPUData.Current_PL2 = (int)XTUInfo.myCPUData.PL2_Default;
                     }
                     else
                     {
-                        XTUInfo.myCPUData.Current_PL2 = (decimal)(int)value;
+                        XTUInfo.myCPUData.Current_PL2 = (int)value;
                     }
                     ini.Write("CURRENT_VALUE", XTUInfo.myCPUData.Current_PL2.ToString(), "PowerLimit_2");
                 }
@@ -595,8 +590,8 @@ namespace DCHUService
             }
             else
             {
-                XTUInfo.myCPUData.Current_PL1 = (decimal)(int)XTUInfo.myCPUData.PL1_Default;
-                XTUInfo.myCPUData.Current_PL2 = (decimal)XTUInfo.myCPUData.PL2_Default / 1000;
+                XTUInfo.myCPUData.Current_PL1 = (int)XTUInfo.myCPUData.PL1_Default;
+                XTUInfo.myCPUData.Current_PL2 = XTUInfo.myCPUData.PL2_Default / 1000;
                 XTUInfo.myCPUData.Current_PLTime = (int)XTUInfo.myCPUData.PLTime_Default;
             }
 
@@ -618,18 +613,18 @@ namespace DCHUService
                     if (value == decimal.MaxValue)
                     {
                         XTUInfo.myCPUData.Current_VRAuto = true;
-                        XTUInfo.myCPUData.Current_VR = (decimal)(int)listnew[0];//預設為第一個
+                        XTUInfo.myCPUData.Current_VR = (int)listnew[0];//預設為第一個
                     }
                     else
                     {
                         XTUInfo.myCPUData.Current_VRAuto = false;
-                        XTUInfo.myCPUData.Current_VR = (decimal)(int)value;
+                        XTUInfo.myCPUData.Current_VR = (int)value;
                     }
                 }
                 else
                 {
                     XTUInfo.myCPUData.Current_VRAuto = false;
-                    XTUInfo.myCPUData.Current_VR = (decimal)(int)value;
+                    XTUInfo.myCPUData.Current_VR = (int)value;
                 }
                 ini.Write("AUTO", isVRAuto.ToString(), "CPU_VR");
                 ini.Write("CURRENT_VALUE", XTUInfo.myCPUData.Current_VR.ToString(), "CPU_VR");
@@ -656,7 +651,7 @@ namespace DCHUService
                 value = XTUInfo.TuningControls.Find(x => x.Id == 2).ActiveValue;
                 list = XTUInfo.TuningControls.Find(x => x.Id == 2).SupportedValues;
                 if (XTUInfo.myCPUData.Current_Voltage_mode)
-                    XTUInfo.myCPUData.Current_Voltage_override = (decimal)(int)value;
+                    XTUInfo.myCPUData.Current_Voltage_override = (int)value;
                 else
                     XTUInfo.myCPUData.Current_Voltage_override = 0;
                 ini.Write("CURRENT_VALUE", XTUInfo.myCPUData.Current_Voltage_override.ToString(), "Voltage_Override");
@@ -766,7 +761,6 @@ namespace DCHUService
             XTUInfo = new CC.SystemMonitor.CPU_XTU();
             XTUInfo.init_xtu();
 
-            int cpuinfo_len = XTUInfo.myCPUData.CPU_NAME.Length;
             DebugLog.WriteDbgLog2Outlog("CPU OC Service, CPU Name: " + XTUInfo.myCPUData.CPU_NAME + " Turbo_min: " + XTUInfo.myCPUData.Turbo_min + " Turbo_max: " + XTUInfo.myCPUData.Turbo_max);
             ini.Write("CPU_NAME", XTUInfo.myCPUData.CPU_NAME, "CPUData");
             ini.Write("TURBO_MIN", XTUInfo.myCPUData.Turbo_min.ToString(), "CPUData");
