@@ -207,8 +207,8 @@ namespace DCHUService
                 if (strMsg.Contains("clevocpuoc^107"))
                 {
                     DebugLog.WriteDbgLog2Outlog("DCHU Service, clevocpuoc^107, reload");
-                    Thread myThread_NB_WMI_Receive = new Thread(new ThreadStart(ReloadXTUInfo));
-                    myThread_NB_WMI_Receive.Start();
+                    Thread reloadThread = new Thread(new ThreadStart(ReloadXTUInfo));
+                    reloadThread.Start();
                 }
                 if (strMsg.Contains("clevocpuoc^108"))
                 {
