@@ -536,9 +536,6 @@ namespace DCHUService
                     ini.Write("MIN", ((int)listnew[0]).ToString(), "PowerLimit_1");
                     ini.Write("CURRENT_VALUE", XTUInfo.myCPUData.Current_PL1.ToString(), "PowerLimit_1");
                 }
-                else
-                {
-                }
 
                 if (XTUInfo.TuningControls.Find(x => x.Id == 66) != null)
                 {
@@ -558,9 +555,6 @@ namespace DCHUService
                         ini.Write(mystr, listnew[i].ToString(), "PowerLimit_Time");
                     }
                     ini.Write("CURRENT_VALUE", XTUInfo.myCPUData.Current_PLTime.ToString(), "PowerLimit_Time");
-                }
-                else
-                {
                 }
 
                 if (XTUInfo.TuningControls.Find(x => x.Id == 49) != null)
@@ -583,9 +577,6 @@ namespace DCHUService
                         XTUInfo.myCPUData.Current_PL2 = (int)value;
                     }
                     ini.Write("CURRENT_VALUE", XTUInfo.myCPUData.Current_PL2.ToString(), "PowerLimit_2");
-                }
-                else
-                {
                 }
             }
             else
@@ -629,9 +620,6 @@ namespace DCHUService
                 ini.Write("AUTO", isVRAuto.ToString(), "CPU_VR");
                 ini.Write("CURRENT_VALUE", XTUInfo.myCPUData.Current_VR.ToString(), "CPU_VR");
             }
-            else
-            {
-            }
 
             if (XTUInfo.TuningControls.Find(x => x.Id == 2) != null && SupportVoltage)
             {
@@ -656,9 +644,6 @@ namespace DCHUService
                     XTUInfo.myCPUData.Current_Voltage_override = 0;
                 ini.Write("CURRENT_VALUE", XTUInfo.myCPUData.Current_Voltage_override.ToString(), "Voltage_Override");
             }
-            else
-            {
-            }
 
             if (XTUInfo.TuningControls.Find(x => x.Id == 29) != null)
             {
@@ -673,9 +658,6 @@ namespace DCHUService
                 }
                 ini.Write("CURRENT_RATIO", XTUInfo.myCPUData.Current_Ratio1.ToString(), "CPU_Core_1");
             }
-            else
-            {
-            }
 
             if (XTUInfo.TuningControls.Find(x => x.Id == 76) != null)
             {
@@ -685,19 +667,12 @@ namespace DCHUService
                 XTUInfo.myCPUData.Current_CacheRatio = (int)value;
                 ini.Write("CURRENT_CACHE_RATIO", XTUInfo.myCPUData.Current_CacheRatio.ToString(), "CACHE");
             }
-            else
-            {
-
-            }
 
             if (XTUInfo.TuningControls.Find(x => x.Id == 30) != null)
             {
                 value = XTUInfo.TuningControls.Find(x => x.Id == 30).ActiveValue;
                 XTUInfo.myCPUData.Current_Ratio2 = (int)value;
                 ini.Write("CURRENT_RATIO", XTUInfo.myCPUData.Current_Ratio2.ToString(), "CPU_Core_2");
-            }
-            else
-            {
             }
 
             if (XTUInfo.TuningControls.Find(x => x.Id == 31) != null)
@@ -706,17 +681,11 @@ namespace DCHUService
                 XTUInfo.myCPUData.Current_Ratio3 = (int)value;
                 ini.Write("CURRENT_RATIO", XTUInfo.myCPUData.Current_Ratio3.ToString(), "CPU_Core_3");
             }
-            else
-            {
-            }
             if (XTUInfo.TuningControls.Find(x => x.Id == 32) != null)
             {
                 value = XTUInfo.TuningControls.Find(x => x.Id == 32).ActiveValue;
                 XTUInfo.myCPUData.Current_Ratio4 = (int)value;
                 ini.Write("CURRENT_RATIO", XTUInfo.myCPUData.Current_Ratio4.ToString(), "CPU_Core_4");
-            }
-            else
-            {
             }
             if (XTUInfo.TuningControls.Find(x => x.Id == 42) != null)
             {
@@ -724,17 +693,11 @@ namespace DCHUService
                 XTUInfo.myCPUData.Current_Ratio5 = (int)value;
                 ini.Write("CURRENT_RATIO", XTUInfo.myCPUData.Current_Ratio5.ToString(), "CPU_Core_5");
             }
-            else
-            {
-            }
             if (XTUInfo.TuningControls.Find(x => x.Id == 43) != null)
             {
                 value = XTUInfo.TuningControls.Find(x => x.Id == 43).ActiveValue;
                 XTUInfo.myCPUData.Current_Ratio6 = (int)value;
                 ini.Write("CURRENT_RATIO", XTUInfo.myCPUData.Current_Ratio6.ToString(), "CPU_Core_6");
-            }
-            else
-            {
             }
             if (XTUInfo.TuningControls.Find(x => x.Id == 96) != null)
             {
@@ -742,17 +705,11 @@ namespace DCHUService
                 XTUInfo.myCPUData.Current_Ratio7 = (int)value;
                 ini.Write("CURRENT_RATIO", XTUInfo.myCPUData.Current_Ratio7.ToString(), "CPU_Core_7");
             }
-            else
-            {
-            }
             if (XTUInfo.TuningControls.Find(x => x.Id == 97) != null)
             {
                 value = XTUInfo.TuningControls.Find(x => x.Id == 97).ActiveValue;
                 XTUInfo.myCPUData.Current_Ratio8 = (int)value;
                 ini.Write("CURRENT_RATIO", XTUInfo.myCPUData.Current_Ratio8.ToString(), "CPU_Core_8");
-            }
-            else
-            {
             }
         }
 
