@@ -115,7 +115,7 @@ namespace DCHUService.Tests
             Assert.Equal("12", ini.Read("CURRENT_VALUE", "Voltage_Override"));
         }
 
-        // Reload (J6), done when it sets page 6 byte 255 back to 1.
+        // Reload, done when it sets page 6 byte 255 back to 1.
         private static void Reload()
         {
             Store(Page6 + 255, new byte[1]);
@@ -123,7 +123,7 @@ namespace DCHUService.Tests
             Assert.True(WaitFor(() => Load(Page6 + 255, 1)[0] == 1));
         }
 
-        // Update per second off (J5), done when it sets page 6 byte 254 back to 0.
+        // Update per second off, done when it sets page 6 byte 254 back to 0.
         private static void StopUpdate()
         {
             Store(Page6 + 254, new byte[] { 1 });
